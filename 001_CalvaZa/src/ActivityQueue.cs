@@ -1,7 +1,7 @@
 namespace CalvaZa;
 
 /// <summary>
-/// Lokalna kolejka zdarzeń (<c>%ProgramData%\CalvaZa\activity\queue</c>) z wysyłką
+/// Lokalna kolejka zdarzeń (<c>activity\queue</c> w katalogu danych, <see cref="AppInfo.DataDir"/>) z wysyłką
 /// do serwera przez pętlę roboczą. Wysyłka wsadowa do 100 zdarzeń.
 ///
 /// Pliki kolejki są brane w porządku leksykograficznym (porównanie porządkowe) nazw,

@@ -33,6 +33,31 @@ internal sealed class FontFile
     public string WindowsName => FullName + (Format is "otf" or "otc" ? " (OpenType)" : " (TrueType)");
 
     /// <summary>
+    /// Reads a font file: its one face, or every face of a <c>ttcf</c> collection. The format comes
+    /// from the data (collection or not, CFF outlines or not). Null when no face parses.
+    /// </summary>
+    public static FontFile? Read(string path)
+    {
+        byte[] d = File.ReadAllBytes(path);
+        bool collection = d.Length >= 12 && Tag(d, 0) == "ttcf";
+        // A collection header lists the offset of each face's table directory after its 12 bytes.
+        var offsets = collection
+            ? Enumerable.Range(0, (int)Math.Min(U32(d, 8), (uint)(d.Length - 12) / 4)).Select(i => (int)U32(d, 12 + 4 * i))
+            : new[] { 0 };
+        var faces = offsets.Select(o => ReadFace(d, o)).Where(f => f is not null).Select(f => f!.Value).ToList();
+        if (faces.Count == 0)
+            return null;
+        bool cff = faces[0].Cff;
+        return new FontFile
+        {
+            Format = collection ? (cff ? "otc" : "ttc") : (cff ? "otf" : "ttf"),
+            FullNames = faces.Select(f => f.Full).ToList(),
+            Family = faces[0].Family,
+            Style = faces[0].Style
+        };
+    }
+
+    /// <summary>
     /// Parses one face whose table directory starts at off (0 for a single font, an offset from the
     /// collection header for .ttc/.otc). Returns null when the signature is unknown, there is no
     /// 'name' table, or the table has no family name (nameID 1).

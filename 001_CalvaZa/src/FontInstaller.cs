@@ -203,7 +203,7 @@ internal static class FontInstaller
     public static void BroadcastFontChange()
     {
         // SMTO_ABORTIFHUNG with a 1000 ms timeout keeps a hung window from blocking the broadcast.
-        Native.SendMessageTimeoutW(Native.HWND_BROADCAST, Native.WM_FONTCHANGE, nint.Zero, nint.Zero,
+        Native.SendMessageTimeoutW(Native.HWND_BROADCAST, Native.WM_FONTCHANGE, IntPtr.Zero, IntPtr.Zero,
             Native.SMTO_ABORTIFHUNG, 1000, out _);
     }
 }

@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace CalvaZa;
 
 /// <summary>
-/// Odbiór zdarzeń z dodatku PowerPoint (<c>%ProgramData%\CalvaZa\activity\inbox</c>):
+/// Odbiór zdarzeń z dodatku PowerPoint (<c>activity\inbox</c> w katalogu danych, <see cref="AppInfo.DataDir"/>):
 /// deklarowanie pokoju aktywnego („znacznik obecności”), wczytywanie plików od
 /// dodatku i przekazywanie ich do <see cref="ActivityQueue"/>.
 /// </summary>

@@ -20,3 +20,15 @@ internal sealed record LocalCandidate(string Path, string FileName, string Relat
 /// SystemFonts is listed separately from Installed and Removed.
 /// </summary>
 internal sealed record SyncResult(IReadOnlyList<InstalledFont> Installed, IReadOnlyList<InstalledFont> Removed, IReadOnlyList<string> Errors, ManifestSettings Settings, IReadOnlyList<string> SystemFonts);
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Log.Info($"Start programu, katalog danych: {AppInfo.DataDir}");
+        Application.Run(new TrayApp());
+    }
+}

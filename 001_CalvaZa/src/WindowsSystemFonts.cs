@@ -36,8 +36,8 @@ internal sealed partial class WindowsSystemFonts
 
     // "Segoe UI & Segoe UI Bold (TrueType)" -> {"Segoe UI", "Segoe UI Bold"}
     private static IEnumerable<string> Names(string windowsName) =>
-        SuffixRegex().Replace(windowsName, "").Split(
-            " & ", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        SuffixRegex.Replace(windowsName, "").Split(
+            [" & "], StringSplitOptions.RemoveEmptyEntries).Select(n => n.Trim()).Where(n => n.Length > 0);
 
     /// <summary>True when the font is already installed — its faces are a subset of an installed
     /// font's faces. (Subset of faces, not font↔face agreement: a `.ttc` *family* such as Unitype
@@ -53,6 +53,5 @@ internal sealed partial class WindowsSystemFonts
         return faces.Count > 0 && faces.All(_names.Contains);
     }
 
-    [GeneratedRegex(@"\s*\((TrueType|OpenType|All res)\)\s*$", RegexOptions.IgnoreCase)]
-    private static partial Regex SuffixRegex();
+    private static readonly Regex SuffixRegex = new(@"\s*\((TrueType|OpenType|All res)\)\s*$", RegexOptions.IgnoreCase);
 }

@@ -1,0 +1,3 @@
+namespace CalvaZa;
+
+internal enum ChangeKind { Created, Changed, Deleted, Renamed }

@@ -1,0 +1,3 @@
+namespace CalvaZa;
+
+internal enum SyncPhase { Idle, Syncing, Ok, Error }

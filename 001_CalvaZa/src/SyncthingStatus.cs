@@ -1,0 +1,3 @@
+namespace CalvaZa;
+
+internal enum SyncthingStatus { NotFound, Unreachable, Connected }

@@ -1,0 +1,3 @@
+namespace CalvaZa;
+
+internal enum UninstallOutcome { Removed, PendingDelete, Skipped }
