@@ -108,6 +108,8 @@ internal static class Repo
         {
             if (DateTime.UtcNow > until) throw new TimeoutException("warunek nie spełniony w " + seconds + " s");
             Thread.Sleep(200);
+            // The tray's own awaits continue on this thread once it holds a window.
+            if (SynchronizationContext.Current is WindowsFormsSynchronizationContext) Application.DoEvents();
         }
     }
 

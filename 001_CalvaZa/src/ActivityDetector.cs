@@ -27,6 +27,7 @@ internal sealed class ActivityDetector : IDisposable
     private readonly ActivityQueue _queue;
     private readonly object _lock = new();
     private readonly List<DetectedChange> _pending = [];
+    private readonly List<string> _tempsGone = [];
     private readonly Timer _timer;
     private Dictionary<string, FileEntry> _snapshot = new(StringComparer.OrdinalIgnoreCase);
     private FileSystemWatcher? _watcher;
@@ -107,17 +108,23 @@ internal sealed class ActivityDetector : IDisposable
         {
             if (_folder is null)
                 return;
-            if (kind == ChangeKind.Renamed && IsTemp(oldPath!))
+            if (kind == ChangeKind.Renamed && IsTemp(oldPath!) && !IsTemp(path))
             {
-                if (IsTemp(path))
-                    return;
                 // Syncthing writes a temp file and renames it to its target: the target changed.
                 _monitor.NoteTempRename(path);
-                kind = _snapshot.ContainsKey(path) ? ChangeKind.Changed : ChangeKind.Created;
+                kind = ChangeKind.Created;
                 oldPath = null;
             }
             else if (IsTemp(path))
             {
+                // Syncthing's temp files are never journaled. Some platforms (Mono) report the
+                // rename to the target as a delete and a create, in either order.
+                if (kind == ChangeKind.Deleted)
+                {
+                    var target = Path.Combine(Path.GetDirectoryName(path)!, Path.GetFileName(path)[11..^4]);
+                    if (_pending.Any(c => string.Equals(c.Path, target, StringComparison.OrdinalIgnoreCase))) _monitor.NoteTempRename(target);
+                    else _tempsGone.Add(target);
+                }
                 return;
             }
             _snapshot.TryGetValue(oldPath ?? path, out var previous);
@@ -133,12 +140,28 @@ internal sealed class ActivityDetector : IDisposable
                 var file = new FileInfo(path);
                 if (!file.Exists) return;
                 current = Entry(file);
-                // Repeated notifications of one write carry no new state.
+                // Notifications may come late or out of order: the snapshot tells a new file from a
+                // changed one, and a repeated notification of one write carries no new state.
+                if (kind != ChangeKind.Renamed) kind = previous is null ? ChangeKind.Created : ChangeKind.Changed;
                 if (kind == ChangeKind.Changed && current == previous) return;
                 if (oldPath is not null) _snapshot.Remove(oldPath);
                 _snapshot[path] = current;
+                if (_tempsGone.RemoveAll(t => string.Equals(t, path, StringComparison.OrdinalIgnoreCase)) > 0) _monitor.NoteTempRename(path);
             }
             _dirty = true;
+            // A rename reported as a create and a delete (in either order): a new file and a
+            // deleted one of the same size and write time are one rename.
+            var twin = _pending.FindIndex(c => kind == ChangeKind.Deleted
+                ? c.Kind == ChangeKind.Created && c.Current == previous
+                : kind == ChangeKind.Created && c.Kind == ChangeKind.Deleted && c.Previous == current);
+            if (twin >= 0)
+            {
+                var other = _pending[twin];
+                _pending[twin] = kind == ChangeKind.Created
+                    ? other with { Kind = ChangeKind.Renamed, Path = path, OldPath = other.Path, Current = current }
+                    : other with { Kind = ChangeKind.Renamed, OldPath = path, Previous = previous };
+                return;
+            }
             // A write right after its create, still waiting, is the same change with a newer state.
             var waiting = _pending.FindIndex(c => kind == ChangeKind.Changed && c.Kind is ChangeKind.Created or ChangeKind.Changed
                 && string.Equals(c.Path, path, StringComparison.OrdinalIgnoreCase));
@@ -210,6 +233,7 @@ internal sealed class ActivityDetector : IDisposable
         if (_folder is not null && _dirty)
             Json.WriteAtomic(SnapshotFile, _snapshot);
         _pending.Clear();
+        _tempsGone.Clear();
         _folder = null;
     }
 
