@@ -19,7 +19,7 @@ public sealed class PowerPointAddinTests : IDisposable
         var start = new ProcessStartInfo("mono", $"\"{Repo.File("stubs/powerpoint/bin/Debug/net48/CalvaZa.PowerPointStub.exe")}\" " +
             $"\"{Repo.File("002_CalvaZa/bin/Debug/net48/CalvaZa.PowerPointAddin.dll")}\" \"{scenario}\"") { UseShellExecute = false };
         start.EnvironmentVariables["MILEDEX_FM_DATA_DIR"] = _data;
-        start.EnvironmentVariables["CALVAZA_PPT_PAUSE_MS"] = "2200";
+        start.EnvironmentVariables["CALVAZA_PPT_PAUSE_MS"] = "3000";
         using var host = Process.Start(start)!;
         Assert.True(host.WaitForExit(90_000));
         var inbox = Path.Combine(_data, "activity", "inbox");
