@@ -24,7 +24,8 @@ internal sealed class DataDir : IDisposable
     public void Dispose()
     {
         // Fonts installed by the test leave the user's fonts folder and registry again.
-        foreach (var font in SyncState.Load().Installed.Concat(SyncState.Load().LocalFonts))
+        var state = SyncState.Load();
+        foreach (var font in state.Installed.Concat(state.LocalFonts))
             FontInstaller.Uninstall(font);
         Environment.SetEnvironmentVariable("MILEDEX_FM_DATA_DIR", null);
         try { Directory.Delete(Path, true); } catch (IOException) { }
