@@ -39,6 +39,20 @@ public sealed class PowerPointAddinTests : IDisposable
         Assert.Equal(2, (int)events[4]["metadata"]!["slides_shown"]!);
         Assert.True(File.Exists(Path.Combine(_data, "powerpoint-addin.json")));
 
+        // The client queues the inbox; files with a null event_id or occurred_at are dropped, not fatal.
+        var inboxDir = Path.Combine(_data, "activity", "inbox");
+        File.WriteAllText(Path.Combine(inboxDir, "x1.json"), """{"event_id": null, "event_type": "ppt.closed", "occurred_at": "2026-12-14T08:00:00+01:00"}""");
+        File.WriteAllText(Path.Combine(inboxDir, "x2.json"), $$"""{"event_id": "{{Guid.NewGuid()}}", "event_type": "ppt.closed", "occurred_at": null}""");
+        Environment.SetEnvironmentVariable("MILEDEX_FM_DATA_DIR", _data);
+        using (var queue = new ActivityQueue(ClientConfig.Load))
+        using (var inbox = new PowerPointInbox(queue))
+        {
+            inbox.SetRoom(12);
+            Repo.WaitFor(() => Directory.GetFiles(inboxDir).Length == 0, 20);
+            Assert.Equal(6, queue.Count);
+        }
+        Environment.SetEnvironmentVariable("MILEDEX_FM_DATA_DIR", null);
+
         Directory.Delete(Path.Combine(_data, "activity"), true);
         Assert.Empty(Run(null, "open /sala/wyklad.pptx", "edit", "close"));
     }

@@ -135,10 +135,10 @@ internal sealed class PowerPointInbox : IDisposable
 
         return new ActivityEvent
         {
-            EventId = Guid.Parse(root.GetProperty("event_id").GetString()!).ToString(),
+            EventId = Guid.Parse(root.GetProperty("event_id").GetString() ?? "").ToString(),
             EventType = type,
             Source = "powerpoint",
-            OccurredAt = DateTimeOffset.Parse(root.GetProperty("occurred_at").GetString()!,
+            OccurredAt = DateTimeOffset.Parse(root.GetProperty("occurred_at").GetString() ?? "",
                                               System.Globalization.CultureInfo.InvariantCulture),
             RoomId = root.TryGetProperty("room_id", out var ri) && ri.TryGetInt32(out var r) && r > 0
                          ? r : currentRoom,
