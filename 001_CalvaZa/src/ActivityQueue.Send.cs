@@ -10,11 +10,9 @@ internal sealed partial class ActivityQueue
     {
         lock (_enqueueLock)
         {
-            Directory.CreateDirectory(QueueDir);
             var path = Path.Combine(QueueDir, $"{DateTime.UtcNow.Ticks:D20}-{++_sequence:D6}-{activityEvent.EventId}.json");
             // Written under a .tmp name first, so Pending (*.json) never takes half a file.
-            File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(activityEvent, Json.Options));
-            File.Move(path + ".tmp", path);
+            Json.WriteAtomic(path, activityEvent);
         }
         _signal.Release();
     }
