@@ -17,7 +17,7 @@ public sealed class PowerPointAddinTests : IDisposable
         var scenario = Path.Combine(_data, "scenario.txt");
         File.WriteAllLines(scenario, commands);
         var start = new ProcessStartInfo("mono", $"\"{Repo.File("stubs/powerpoint/bin/Debug/net48/CalvaZa.PowerPointStub.exe")}\" " +
-            $"\"{Repo.File("002_CalvaZa/bin/Debug/net48/CalvaZa.PowerPointAddin.dll")}\" \"{scenario}\"") { UseShellExecute = false };
+            $"\"{Repo.File("CalvaZa.PowerPointAddin/bin/Debug/net48/CalvaZa.PowerPointAddin.dll")}\" \"{scenario}\"") { UseShellExecute = false };
         start.EnvironmentVariables["MILEDEX_FM_DATA_DIR"] = _data;
         start.EnvironmentVariables["CALVAZA_PPT_PAUSE_MS"] = "3000";
         using var host = Process.Start(start)!;
