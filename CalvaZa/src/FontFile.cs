@@ -96,15 +96,15 @@ internal sealed class FontFile
             var names = ReadNames(d, (int)U32(d, rec + 8), (int)U32(d, rec + 12));
             names.TryGetValue(16, out string? fam);
             names.TryGetValue(17, out string? sty);
-            if (!names.TryGetValue(1, out string? full))
+            if (!names.TryGetValue(1, out string? family))
                 return null;
             names.TryGetValue(2, out string? subfam);
             // With no full name (nameID 4), it is built from family and subfamily, e.g. "Foo" +
             // "Bold" -> "Foo Bold". Trim removes the trailing space when the subfamily is missing.
-            string full2 = names.TryGetValue(4, out string? f4) ? f4 : (full + " " + subfam).Trim();
+            string fullName = names.TryGetValue(4, out string? f4) ? f4 : (family + " " + subfam).Trim();
             // Typographic family and style (16/17) take precedence over the legacy 1/2 values, so
             // weights like "Light" stay inside one family.
-            return (cff, full2, fam ?? full, sty ?? subfam ?? "");
+            return (cff, fullName, fam ?? family, sty ?? subfam ?? "");
         }
         return null;
     }
