@@ -91,9 +91,9 @@ internal sealed class SyncEngine : IDisposable
                 }
                 try
                 {
-                    var font1 = await DownloadAndInstallAsync(api, font, stop);
-                    kept.Add(font1);
-                    installed.Add(font1);
+                    var installedFont = await DownloadAndInstallAsync(api, font, stop);
+                    kept.Add(installedFont);
+                    installed.Add(installedFont);
                     Log.Info($"Zainstalowano {font.FullName}.");
                 }
                 catch (Exception e) when (e is not OperationCanceledException)
