@@ -20,7 +20,7 @@ internal sealed partial class ActivityQueue : IDisposable
     private readonly object _enqueueLock = new();
     private Task? _loop;
     private ApiClient? _api;
-    private string? _apiKey;
+    private string? _apiTarget;
     private long _sequence;
 
     public ActivityQueue(Func<ClientConfig> config)
@@ -58,12 +58,12 @@ internal sealed partial class ActivityQueue : IDisposable
         }
         // A change of URL or pinned certificate recreates the client. A new token only updates the
         // existing one.
-        var key = cfg.ServerUrl + "|" + cfg.PinnedCertSha256;
-        if (_api is null || _apiKey != key)
+        var target = cfg.ServerUrl + "|" + cfg.PinnedCertSha256;
+        if (_api is null || _apiTarget != target)
         {
             _api?.Dispose();
             _api = new ApiClient(cfg.ServerUrl, cfg.PinnedCertSha256);
-            _apiKey = key;
+            _apiTarget = target;
         }
         _api.Token = token;
         return _api;
