@@ -186,9 +186,8 @@ internal sealed class PowerPointInbox : IDisposable
             if (File.Exists(path))
             {
                 using var doc = JsonDocument.Parse(File.ReadAllText(path));
-                var r = doc.RootElement;
                 // The clone outlives the disposed document.
-                addinState = r.Clone();
+                addinState = doc.RootElement.Clone();
             }
         }
         catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException)
