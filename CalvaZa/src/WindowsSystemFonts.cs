@@ -4,7 +4,7 @@ using Microsoft.Win32;
 namespace CalvaZa;
 
 /// <summary>The fonts Windows already has installed (HKLM\...\Fonts).</summary>
-internal sealed partial class WindowsSystemFonts
+internal sealed class WindowsSystemFonts
 {
     private const string FontsKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Fonts";
     private readonly HashSet<string> _names;
