@@ -44,13 +44,12 @@ namespace CalvaZa.PowerPointAddin
                 _roomCheckedAt = DateTime.UtcNow;
                 try
                 {
-                    int room;
                     // Only a positive whole number enables recording; a missing file, text that
                     // does not parse, zero, a negative value or a read error all give null and
                     // turn recording off.
                     _roomCache = System.IO.File.Exists(FlagFile)
-                        && Int32.TryParse(System.IO.File.ReadAllText(FlagFile).Trim(), out room)
-                        && room > 0 ? (Int32?)room : null;
+                        && Int32.TryParse(System.IO.File.ReadAllText(FlagFile).Trim(), out int room)
+                        && room > 0 ? room : null;
                 }
                 catch (Exception)
                 {
@@ -119,16 +118,16 @@ namespace CalvaZa.PowerPointAddin
             Str(sb, name).Append(':');
             if (value == null)
                 return sb.Append("null");
-            if (value is bool)
-                return sb.Append(((bool)value) ? "true" : "false");
-            if (value is int)
-                return sb.Append(((int)value).ToString(System.Globalization.CultureInfo.InvariantCulture));
-            if (value is long)
-                return sb.Append(((long)value).ToString(System.Globalization.CultureInfo.InvariantCulture));
+            if (value is bool b)
+                return sb.Append(b ? "true" : "false");
+            if (value is int i)
+                return sb.Append(i.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            if (value is long n)
+                return sb.Append(n.ToString(System.Globalization.CultureInfo.InvariantCulture));
             // Doubles are written with at most three decimals and no exponent, so 1.23456 becomes
             // "1.235" and 2.0 becomes "2".
-            if (value is double)
-                return sb.Append(((double)value).ToString("0.###", System.Globalization.CultureInfo.InvariantCulture));
+            if (value is double d)
+                return sb.Append(d.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture));
             // Any other type, including float and decimal, is written as an invariant-culture
             // string in quotes, not as a JSON number.
             return Str(sb, Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
