@@ -9,8 +9,8 @@ using Microsoft.Win32;
 namespace CalvaZa;
 
 /// <summary>
-/// Queued carries the size of the install queue and Syncthing carries the sync service's state, as
-/// shown in the activity report.
+/// Queued carries the number of events in the activity queue and Syncthing carries the sync
+/// service's state, as shown in the activity report.
 /// </summary>
 internal sealed record ActivityReport(bool Enabled, string Folder, int Queued, string Error, string Syncthing);
 
