@@ -1,7 +1,7 @@
 using System;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-[assembly: CompilationRelaxations(8)]
+[assembly: CompilationRelaxations(CompilationRelaxations.NoStringInterning)]
 [assembly: AssemblyTitle("CalvaZa — dodatek PowerPoint")]
 [assembly: AssemblyCompany("MILEDEX")]
 [assembly: AssemblyProduct("CalvaZa")]
