@@ -309,11 +309,10 @@ namespace CalvaZa.PowerPointAddin
             var key = Key(pres);
             if (fresh = !_states.TryGetValue(key, out var st))
             {
-                dynamic d = pres;
                 st = new PresState
                 {
                     FullName = TryFullName(pres),
-                    Saved = (int)d.Saved == MsoTrue,
+                    Saved = (int)((dynamic)pres).Saved == MsoTrue,
                     SlideIds = SlideIds(pres)
                 };
                 _states[key] = st;
@@ -343,7 +342,7 @@ namespace CalvaZa.PowerPointAddin
 
         private static string? TryFullName(object pres)
         {
-            try { dynamic d = pres; return (string)d.FullName; }
+            try { return (string)((dynamic)pres).FullName; }
             catch { return null; }
         }
 
